@@ -141,7 +141,9 @@ namespace OfferServiceBLL.Service
                 _eventController.SetAcceptedOffers(_offersInstallData.Where(w => w.AllowToInstall).ToList());
                 SetAppEsteem(_offersInstallData, wizardConfig);
                 results += InstallOffers(_offersInstallData.Where(w => w.AllowToInstall && !w.InstallLast).ToList());
-                results += InstallOffers(_offersInstallData.Where(w => w.AllowToInstall && w.InstallLast).ToList());
+                // The InstallLast batch's results follow the regular batch's on a line of their own.
+                var lastResults = InstallOffers(_offersInstallData.Where(w => w.AllowToInstall && w.InstallLast).ToList());
+                results += string.IsNullOrEmpty(results) || string.IsNullOrEmpty(lastResults) ? lastResults : "\n" + lastResults;
             }
             return results;
         }

@@ -1,0 +1,8 @@
+namespace OfferServiceBLL.WizardFramework
+{
+    public class WizardConfig
+    {
+        public bool SupportAppEsteemFlow { get; set; }
+        public bool AppEsteemFlowEnable { get; set; }
+    }
+}

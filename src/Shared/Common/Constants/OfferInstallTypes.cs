@@ -1,0 +1,7 @@
+namespace Shared.Common.Constants
+{
+    public static class OfferInstallTypes
+    {
+        public const string WebPageOffer = "WebPageOffer";
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Common.Utilities.Interfaces
+{
+    public interface IExceptionHandler
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Common.Utilities.Interfaces
+{
+    public interface IUrlHelper
+    {
+        string GetFileName(string url);
+    }
+}

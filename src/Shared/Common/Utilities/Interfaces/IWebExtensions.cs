@@ -1,0 +1,7 @@
+namespace Shared.Common.Utilities.Interfaces
+{
+    public interface IWebExtensions
+    {
+        void DownloadFile(string url, string filePath);
+    }
+}
