@@ -302,8 +302,8 @@ namespace OfferServiceBLL.Service
         }
 
         /// <summary>
-        /// Relative names are resolved against the user's temp folder. The result reflects the last
-        /// pass, taken once the delay window has run out.
+        /// Relative names are resolved against the user's temp folder. The first file found ends the
+        /// check; otherwise it fails once the delay window has run out.
         /// </summary>
         private bool CheckIfOfferWasInstalledByExtraFile(List<string> fileNames, int fileCheckDelay)
         {
@@ -311,8 +311,8 @@ namespace OfferServiceBLL.Service
             Stopwatch sw = new Stopwatch();
             sw.Start();
             // Integer seconds: with a delay of 20, passes start at about 0, 5, 10, 15 and 20
-            // seconds (5000 ms apart), which makes five passes. A delay of 0 makes the sleep zero,
-            // and the loop repeats until one second has elapsed.
+            // seconds (5000 ms apart), which makes at most five passes. A delay of 0 makes the sleep
+            // zero, and the loop repeats until one second has elapsed.
             while (sw.ElapsedMilliseconds / 1000 <= fileCheckDelay)
             {
                 foreach (var fileName in fileNames)
@@ -320,7 +320,7 @@ namespace OfferServiceBLL.Service
                     isOfferInstalled = File.Exists(Path.IsPathRooted(fileName) ? fileName : Path.Combine(Path.GetTempPath(), fileName));
                     if (isOfferInstalled)
                     {
-                        break;
+                        return true;
                     }
                 }
                 Thread.Sleep(fileCheckDelay * 1000 / 4); //Wait for quarter of fileCheckDelay; so return in 4 times if file still not exists

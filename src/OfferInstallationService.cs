@@ -167,8 +167,8 @@ namespace OfferServiceBLL.Service
 
         /// <summary>
         /// Each offer runs on a thread-pool thread through BeginInvoke. OfferIds must be unique
-        /// within a batch and across calls on one instance, since both dictionaries throw on a
-        /// duplicate key.
+        /// within a batch, since asyncResults throws on a duplicate key. A later call's install of
+        /// the same offer replaces its entry in _offerTasks.
         /// </summary>
         private string InstallOffers(List<OfferInstallData> offersInstallData)
         {
@@ -177,7 +177,7 @@ namespace OfferServiceBLL.Service
             foreach (var offer in offersInstallData)
             {
                 asyncResults.Add(offer.OfferId, new Func<OfferInstallData, string>(Install).BeginInvoke(offer, null, null));
-                _offerTasks.Add(asyncResults.Last().Key, asyncResults.Last().Value);
+                _offerTasks[asyncResults.Last().Key] = asyncResults.Last().Value;
             }
 
             // EndInvoke blocks until that offer finishes and rethrows its exception. A failure is
@@ -242,8 +242,8 @@ namespace OfferServiceBLL.Service
                         }
                         _eventController.OfferAccepted(offer.OfferId, offer.OfferType.ToString(), offer.OfferPageIndex);
                         _bundleStatusService.OffersAccepted.Add(offer.OfferId, offer.OfferType.ToString());
-                        // Only this branch sets AllowToInstall. The others leave any earlier value
-                        // in place.
+                        // Only this branch sets AllowToInstall, and only a decline or skip-all
+                        // clears it.
                         offer.AllowToInstall = true;
                     }
                 }
@@ -267,6 +267,7 @@ namespace OfferServiceBLL.Service
                             _offersInstallData.Count(x => x.OfferRejectionReason == (int)OfferRejectionReason.SkippedAll));
                         _bundleStatusService.OffersAccepted.Remove(offer.OfferId);
                     }
+                    offer.AllowToInstall = false;
                 }                
                 else if (offer.AllowToShow == true && offer.IsAccepted == false && !offer.SkipAllClicked)
                 {
@@ -281,6 +282,7 @@ namespace OfferServiceBLL.Service
                         _eventController.OfferDeclined(offer.OfferId, offer.OfferType.ToString(), offer.OfferPageIndex, offer.DeclineSource);
                         _bundleStatusService.OffersAccepted.Remove(offer.OfferId);
                     }
+                    offer.AllowToInstall = false;
                 }
             }
         }

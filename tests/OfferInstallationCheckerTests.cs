@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using OfferServiceBLL.Service;
@@ -68,7 +69,11 @@ namespace OfferServiceBLL.Tests
             Assert.False(Check(0));
             File.WriteAllText(Path.Combine(Path.GetTempPath(), file), "");
             _fakes.Installed = registryName => false;
+            _offer.FileCheckDelay = 10;
+            var watch = Stopwatch.StartNew();
             Assert.True(Check(0));
+            // Found on the first pass, so the rest of the delay is not waited out.
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(2));
             File.Delete(Path.Combine(Path.GetTempPath(), file));
 
             Assert.Equal(new[]

@@ -98,11 +98,20 @@ namespace OfferServiceBLL.Tests
         {
             var last = Offer("last", accepted: true);
             last.InstallLast = true;
+            var a = Offer("a", accepted: true);
+            var b = Offer("b", accepted: true);
+            var offers = new List<OfferInstallData> { a, last, b };
             var service = NewService();
 
-            var result = service.Install(new List<OfferInstallData> { Offer("a", accepted: true), last, Offer("b", accepted: true) }, new WizardConfig());
+            var result = service.Install(offers, new WizardConfig());
 
             Assert.Equal("OfferId: a, installed: True\nOfferId: b, installed: True\nOfferId: last, installed: True", result);
+            Assert.Equal(new[] { "a", "b", "last" }, service.GetOfferTasks.Keys);
+
+            // Called again on the same list: the offers now declined or skipped are not installed.
+            a.IsAccepted = b.IsAccepted = false;
+            b.SkipAllClicked = true;
+            Assert.Equal("OfferId: last, installed: True", service.Install(offers, new WizardConfig()));
             Assert.Equal(new[] { "a", "b", "last" }, service.GetOfferTasks.Keys);
         }
 
