@@ -92,9 +92,9 @@ namespace OfferServiceBLL.Service
             {
                 var offer = GetOffer();
                 _offerType = offer.OfferType.ToString();
-                var filesInLoop = offer.FilesToCheck != null && offer.FilesToCheck.Count > 0 ? string.Join(",", offer.FilesToCheck.ToArray()) : "None";
+                var filesToCheck = offer.FilesToCheck != null && offer.FilesToCheck.Count > 0 ? string.Join(",", offer.FilesToCheck) : "None";
                 _logWriter.Info($"OfferId: {offer.OfferId}, check extra file: {offer.DoExtraFileCheck}, " 
-                    + $"file to check: {filesInLoop}, file check delay: {offer.FileCheckDelay}");
+                    + $"file to check: {filesToCheck}, file check delay: {offer.FileCheckDelay}");
 
                 // The exe-returned event is sent before any verification, so it goes out even when
                 // the offer later fails every check.
