@@ -71,7 +71,7 @@ namespace OfferServiceBLL.Service
             _userHelper = userHelper;
             _webExtensions = webExtensions;
             _urlHelper = urlHelper;
-            OfferInstallationService.Instance = this;
+            Instance = this;
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace OfferServiceBLL.Service
             _userHelper = userHelper;
             _webExtensions = webExtensions;
             _urlHelper = new UrlHelper();
-            OfferInstallationService.Instance = this;
+            Instance = this;
         }
         #endregion Constructor
 
