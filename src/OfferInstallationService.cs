@@ -192,9 +192,9 @@ namespace OfferServiceBLL.Service
                     {
                         results += "\n";
                     }
-                    var asyncSyncObject = (System.Runtime.Remoting.Messaging.AsyncResult)asyncResult.Value;
-                    var installerDelegate = (Func<OfferInstallData, string>)asyncSyncObject.AsyncDelegate;
-                    results += installerDelegate.EndInvoke(asyncSyncObject);
+                    var delegateAsyncResult = (System.Runtime.Remoting.Messaging.AsyncResult)asyncResult.Value;
+                    var installerDelegate = (Func<OfferInstallData, string>)delegateAsyncResult.AsyncDelegate;
+                    results += installerDelegate.EndInvoke(delegateAsyncResult);
                 }
                 catch (Exception exception)
                 {
