@@ -307,7 +307,6 @@ namespace OfferServiceBLL.Service
         /// </summary>
         private bool CheckIfOfferWasInstalledByExtraFile(List<string> fileNames, int fileCheckDelay)
         {
-            bool isOfferInstalled = false;
             Stopwatch sw = new Stopwatch();
             sw.Start();
             // Integer seconds: with a delay of 20, passes start at about 0, 5, 10, 15 and 20
@@ -317,8 +316,7 @@ namespace OfferServiceBLL.Service
             {
                 foreach (var fileName in fileNames)
                 {
-                    isOfferInstalled = File.Exists(Path.IsPathRooted(fileName) ? fileName : Path.Combine(Path.GetTempPath(), fileName));
-                    if (isOfferInstalled)
+                    if (File.Exists(Path.IsPathRooted(fileName) ? fileName : Path.Combine(Path.GetTempPath(), fileName)))
                     {
                         return true;
                     }
@@ -327,7 +325,7 @@ namespace OfferServiceBLL.Service
             }
             sw.Stop();
 
-            return isOfferInstalled;
+            return false;
         }
 
         /// <summary>
